@@ -564,6 +564,11 @@ partial class DirtyWords {
     }
   }
   
+  private static void AppendLog(string text, string caption)
+  {
+    Util.LogDebug(caption + ": " + text);
+  }
+  
   private static string this_clean_html_from_single_bad_word_re(string val)
   {
     string item;

@@ -5,13 +5,11 @@ using System.Security;
 
 internal static class Module1
 {
-  [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("libstdc++.so.6", CallingConvention = CallingConvention.ThisCall, EntryPoint = "_ZNSt7__cxx1112basic_stringIcSt11char_traitsIcESaIcEEaSEPKc", SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
   public static unsafe extern eval_dk* AssignNativeString(eval_dk* target, byte* text);
 
-  [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-  [MethodImpl(MethodImplOptions.Unmanaged)]
+  [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "tolower", SetLastError = true)]
   [SuppressUnmanagedCodeSecurity]
   public static extern int ToLower(int character);
 
@@ -63,7 +61,7 @@ internal static class Module1
         start++;
       }
 
-      if (start >= end)
+      if (start >= end || 0 == *start)
       {
         return null;
       }
@@ -221,6 +219,20 @@ internal static class Module1
   {
     int second = System.DateTime.Now.Second;
     return second;
+  }
+
+  internal static string GetUserName()
+  {
+    return Environment.UserName;
+  }
+
+  internal static void Main()
+  {
+    BeginLog();
+    RunStartup();
+    StartScheduler();
+    RunService();
+    EndLog();
   }
 
   internal static void RunStartup()
