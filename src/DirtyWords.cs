@@ -160,7 +160,7 @@ partial class DirtyWords {
       for (int i=0; i < lstResponse.Length; ++i) {
         badWord = lstResponse[i];        
         
-        badWord = HttpUtility.UrlEncode(badWord);
+        badWord = HttpUtility.UrlEncode(badWord).ToUpper();
         badWord = badWord.Replace("%D7%9E", "%D7(%9E|%9D)");
         badWord = badWord.Replace("%D7%9D", "%D7(%9E|%9D)");
         badWord = badWord.Replace("%D7%A0", "%D7(%A0|%9F)");
@@ -225,7 +225,7 @@ partial class DirtyWords {
       lstResponse = GoodWordsUTF16();
       for (int i=0; i < lstResponse.Length; ++i) {
         badWord = lstResponse[i];                
-        badWord = HttpUtility.UrlEncode(badWord);        
+        badWord = HttpUtility.UrlEncode(badWord).ToUpper();        
         badWord = badWord.Replace("%D7%9E", "%D7(%9E|%9D)");
         badWord = badWord.Replace("%D7%9D", "%D7(%9E|%9D)");
         badWord = badWord.Replace("%D7%A0", "%D7(%A0|%9F)");
@@ -485,7 +485,7 @@ partial class DirtyWords {
                     hebrewPostfixPossibilities + 
                     @"\b";
         Regex RwordMatch = new Regex(SwordMatch, RegexOptions.IgnoreCase);
-        MatchCollection matches = RwordMatch.Matches(text);        
+        MatchCollection matches = RwordMatch.Matches(cleanText);        
       
         if (matches.Count > 0) {
           reAny += matches.Count;
