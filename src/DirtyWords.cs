@@ -89,14 +89,14 @@ partial class DirtyWords {
       tmpString = Regex.Replace(tmpString, "^\\(", "");
       tmpString = Regex.Replace(tmpString, "\\)[\\s\\n]*$", "");
       char[] charWordDelimiter = "|".ToCharArray();
-      s_badWordsUTF16 = tmpString.Split(charWordDelimiter);
+      s_badWordsUTF16 = tmpString.Split(charWordDelimiter, StringSplitOptions.RemoveEmptyEntries);
       s_badWordsListUTF16UrlEncoded = null;
       
       tmpString = m_info["Good"];
       tmpString = Regex.Replace(tmpString, "^\\(", "");
       tmpString = Regex.Replace(tmpString, "\\)[\\s\\n]*$", "");
       charWordDelimiter = "|".ToCharArray();
-      s_goodWordsUTF16 = tmpString.Split(charWordDelimiter);
+      s_goodWordsUTF16 = tmpString.Split(charWordDelimiter, StringSplitOptions.RemoveEmptyEntries);
       s_goodWordsListUTF16UrlEncoded = null;
     
       if (Regex.Match(m_info["BaseThresholdRejectPage"], "^\\d+$").Success) {
@@ -499,8 +499,8 @@ partial class DirtyWords {
 
       // Remove from HTTP URL's to prevent HTTP 400       
       string anyCharAndLegalURL = @"([^\<\>""'&@#\(\)=\|\?\s]|_)";
-      cleanText = Regex.Replace(cleanText, @"(?<before>(title|value)=[""'][^""']*)\-xסx\-(?<after>[^""']*[""'])", @"-----");
-      cleanText = Regex.Replace(cleanText, @"(?<before>(href|src|alt)=[""']" + anyCharAndLegalURL + @"*)\-xסx\-(?<after>" + anyCharAndLegalURL + @"*[""'])", @"-----");
+      cleanText = Regex.Replace(cleanText, @"(?<before>(title|value)=[""'][^""']*)\-xסx\-(?<after>[^""']*[""'])", @"${before}-----${after}");
+      cleanText = Regex.Replace(cleanText, @"(?<before>(href|src|alt)=[""']" + anyCharAndLegalURL + @"*)\-xסx\-(?<after>" + anyCharAndLegalURL + @"*[""'])", @"${before}-----${after}");
 
       cleanText = Regex.Replace(cleanText,
                               @"((\w+[\s\-,\.]+){0,5}\-xסx\-([\s\-,\.]+\w+){0,5})",

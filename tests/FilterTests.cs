@@ -14,6 +14,9 @@ public class FilterTests
     filtered = DirtyWords.TextFilter("<p>breast cancer research</p>");
     Assert.Equal("<p>breast cancer research</p>", filtered.Text);
     Assert.Equal(0, filtered.Count);
+
+    InfoStandIn.Serve("porn", "");
+    Assert.Equal("<p>-----</p>", DirtyWords.TextFilter("<p>porn</p>").Text);
   }
 
   [Fact]
