@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -21,7 +20,7 @@ internal static class Module1
   {
     for (byte* start = text; *start != 0; start++)
     {
-      while (*start != 0 && ToLower((int)(*start)) != ToLower((int)(*pattern)))
+      while (*start != 0 && ToLower(*start) != ToLower(*pattern))
       {
         start++;
       }
@@ -35,7 +34,7 @@ internal static class Module1
       byte* candidate = start;
       // Runs until the pattern ends or a byte differs; the text's terminator differs from any
       // non-zero pattern byte, so the comparison stops there.
-      while (ToLower((int)(*candidate)) == ToLower((int)(*expected)))
+      while (ToLower(*candidate) == ToLower(*expected))
       {
         candidate++;
         expected++;
@@ -56,7 +55,7 @@ internal static class Module1
   {
     for (byte* start = text; start < end && *start != 0; start++)
     {
-      while (start < end && *start != 0 && ToLower((int)(*start)) != ToLower((int)(*pattern)))
+      while (start < end && *start != 0 && ToLower(*start) != ToLower(*pattern))
       {
         start++;
       }
@@ -68,7 +67,7 @@ internal static class Module1
 
       byte* expected = pattern;
       byte* candidate = start;
-      while (candidate < end && ToLower((int)(*candidate)) == ToLower((int)(*expected)))
+      while (candidate < end && ToLower(*candidate) == ToLower(*expected))
       {
         candidate++;
         expected++;
@@ -111,7 +110,7 @@ internal static class Module1
   internal static bool CharsEqualIgnoreCase(byte first, byte second)
   {
     int equal;
-    if (ToLower((int)first) == ToLower((int)second))
+    if (ToLower(first) == ToLower(second))
     {
       equal = 1;
     }
