@@ -83,18 +83,13 @@ internal static class Module1
 
   internal static byte ToLowerAscii(byte character)
   {
-    byte result;
     // Only 'A'..'Z' (65..90) change, e.g. 'C' 67 becomes 'c' 99.
     if (character >= 65 && character <= 90)
     {
-      result = (byte)(character + 32U);
-    }
-    else
-    {
-      result = character;
+      return (byte)(character + 32);
     }
 
-    return result;
+    return character;
   }
 
   internal static unsafe void CopyToNativeString(string text, eval_dk* target)
@@ -102,24 +97,12 @@ internal static class Module1
     // The ANSI copy is freed right after the native call, so the callee must not keep the pointer.
     byte* buffer = (byte*)Marshal.StringToHGlobalAnsi(text).ToPointer();
     AssignNativeString(target, buffer);
-    IntPtr handle = new IntPtr(buffer);
-    Marshal.FreeHGlobal(handle);
+    Marshal.FreeHGlobal(new IntPtr(buffer));
   }
 
-  [return: MarshalAs(UnmanagedType.U1)]
   internal static bool CharsEqualIgnoreCase(byte first, byte second)
   {
-    int equal;
-    if (ToLower(first) == ToLower(second))
-    {
-      equal = 1;
-    }
-    else
-    {
-      equal = 0;
-    }
-    bool result = equal != 0;
-    return result;
+    return ToLower(first) == ToLower(second);
   }
 
   /// <summary>
@@ -186,38 +169,32 @@ internal static class Module1
 
   internal static int CurrentYear()
   {
-    int year = System.DateTime.Now.Year;
-    return year;
+    return DateTime.Now.Year;
   }
 
   internal static int CurrentMonth()
   {
-    int month = System.DateTime.Now.Month;
-    return month;
+    return DateTime.Now.Month;
   }
 
   internal static int CurrentDay()
   {
-    int day = System.DateTime.Now.Day;
-    return day;
+    return DateTime.Now.Day;
   }
 
   internal static int CurrentHour()
   {
-    int hour = System.DateTime.Now.Hour;
-    return hour;
+    return DateTime.Now.Hour;
   }
 
   internal static int CurrentMinute()
   {
-    int minute = System.DateTime.Now.Minute;
-    return minute;
+    return DateTime.Now.Minute;
   }
 
   internal static int CurrentSecond()
   {
-    int second = System.DateTime.Now.Second;
-    return second;
+    return DateTime.Now.Second;
   }
 
   internal static string GetUserName()
