@@ -43,6 +43,7 @@ internal static class eval_fn
   private static void d(HttpListenerContext context)
   {
     string url = context.Request.RawUrl;
+    HttpWebResponse response = null;
     try
     {
       string cleanUrl = DirtyWords.CleanUrl(url);
@@ -62,7 +63,6 @@ internal static class eval_fn
         }
       }
 
-      HttpWebResponse response;
       try
       {
         response = (HttpWebResponse)request.GetResponse();
@@ -97,8 +97,6 @@ internal static class eval_fn
         }
         content = encoding.GetBytes(filtered.Text);
       }
-      response.Close();
-
       context.Response.ContentLength64 = content.Length;
       context.Response.OutputStream.Write(content, 0, content.Length);
     }
@@ -109,6 +107,10 @@ internal static class eval_fn
     }
     finally
     {
+      if (response != null)
+      {
+        response.Close();
+      }
       context.Response.Close();
     }
   }
